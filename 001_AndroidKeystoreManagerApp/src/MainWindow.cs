@@ -533,8 +533,8 @@ public sealed class MainWindow : Window
     /// </summary>
     private static string EntryBadge(KeystoreEntryType type) => type switch
     {
-        KeystoreEntryType.PrivateKeyEntry => "[Key]",
-        KeystoreEntryType.CertificateTrustedEntry => "[Cert]",
+        KeystoreEntryType.PrivateKey => "[Key]",
+        KeystoreEntryType.TrustedCertificate => "[Cert]",
         _ => "[Entry]"
     };
 }

@@ -58,13 +58,15 @@ public sealed class CertificateService : ICertificateService
     }
 
     /// <summary>
-    /// Splits on commas not preceded by a backslash. The backslash is dropped and the next
+    /// Splits on commas not preceded by a backslash and not inside double quotes, which .NET puts
+    /// around a value that holds a comma. The backslash and the quotes are dropped and the next
     /// character is kept as is. Empty input yields no parts.
     /// </summary>
     private static IEnumerable<string> SplitDistinguishedName(string distinguishedName)
     {
         var current = new List<char>();
         var escaped = false;
+        var quoted = false;
         foreach (var character in distinguishedName)
         {
             if (escaped)
@@ -76,7 +78,11 @@ public sealed class CertificateService : ICertificateService
             {
                 escaped = true;
             }
-            else if (character == ',')
+            else if (character == '"')
+            {
+                quoted = !quoted;
+            }
+            else if (character == ',' && !quoted)
             {
                 yield return new string(current.ToArray());
                 current.Clear();
