@@ -66,8 +66,10 @@ public sealed class MainWindow : Window
         layout.Children.Add(menu);
 
         var toolbar = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, Margin = new Thickness(10) };
-        toolbar.Children.Add(Button("Open", OpenAsync));
-        toolbar.Children.Add(Button("Create", CreateAsync));
+        // A menu item's hot key works only once its menu has been opened, so the toolbar buttons,
+        // shown from the start, carry the same gestures.
+        toolbar.Children.Add(Button("Open", OpenAsync, new KeyGesture(Key.O, KeyModifiers.Control)));
+        toolbar.Children.Add(Button("Create", CreateAsync, new KeyGesture(Key.N, KeyModifiers.Control)));
         toolbar.Children.Add(Button("Add Alias", AddAliasAsync));
         toolbar.Children.Add(Button("Export", ExportAsync));
         toolbar.Children.Add(Button("Validate", ValidateAsync));
@@ -122,9 +124,9 @@ public sealed class MainWindow : Window
         return item;
     }
 
-    private static Button Button(string text, Func<Task> action)
+    private static Button Button(string text, Func<Task> action, KeyGesture? gesture = null)
     {
-        var button = new Button { Content = text, MinWidth = 92 };
+        var button = new Button { Content = text, MinWidth = 92, HotKey = gesture };
         button.Click += async (_, _) => await RunUiActionAsync(text, action);
         return button;
     }

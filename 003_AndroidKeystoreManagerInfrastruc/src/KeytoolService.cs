@@ -18,14 +18,14 @@ public sealed class KeytoolService : IKeytoolService
         var java = FindExecutable("java");
         if (keytool is null)
         {
-            return new JavaInstallation(java ?? string.Empty, string.Empty, string.Empty, false);
+            return new JavaInstallation(string.Empty, string.Empty, string.Empty, false);
         }
 
         var version = string.Empty;
         if (java is not null)
         {
             // java -version writes to standard error.
-            var result = await RunAsync(java, ["-version"], cancellationToken);
+            var result = await RunAsync(java, ["-version"], java, cancellationToken);
             version = (result.StandardError + result.StandardOutput)
                 .Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
                 .FirstOrDefault() ?? string.Empty;
@@ -45,15 +45,15 @@ public sealed class KeytoolService : IKeytoolService
             throw new UserSafeException("keytool was not found. Install a JDK or set JAVA_HOME to its folder.");
         }
 
-        // keytool's messages are read by KeystoreService, so they must be English on every machine.
-        var result = await RunAsync(keytool, ["-J-Duser.language=en", "-J-Duser.country=US", .. arguments], cancellationToken);
         var command = string.Join(' ', new[] { keytool }.Concat(arguments.Select(argument =>
             sensitiveValues.Contains(argument) ? Mask : argument.Contains(' ') ? $"\"{argument}\"" : argument)));
+        // keytool's messages are read by KeystoreService, so they must be English on every machine.
+        var result = await RunAsync(keytool, ["-J-Duser.language=en", "-J-Duser.country=US", .. arguments], command, cancellationToken);
         CommandExecuted?.Invoke(command);
-        return result with { SanitizedCommand = command };
+        return result;
     }
 
-    private static async Task<KeytoolResult> RunAsync(string fileName, IEnumerable<string> arguments, CancellationToken cancellationToken)
+    private static async Task<KeytoolResult> RunAsync(string fileName, IEnumerable<string> arguments, string sanitizedCommand, CancellationToken cancellationToken)
     {
         var startInfo = new ProcessStartInfo(fileName, arguments)
         {
@@ -77,7 +77,7 @@ public sealed class KeytoolService : IKeytoolService
             throw;
         }
 
-        return new KeytoolResult(process.ExitCode, await output, await error, fileName);
+        return new KeytoolResult(process.ExitCode, await output, await error, sanitizedCommand);
     }
 
     /// <summary>
