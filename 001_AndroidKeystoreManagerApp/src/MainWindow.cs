@@ -37,6 +37,7 @@ public sealed class MainWindow : Window
             RefreshDetails();
         };
         _searchBox.TextChanged += (_, _) => RefreshAliases();
+        DragDrop.SetAllowDrop(this, true);
         AddHandler(DragDrop.DropEvent, OnDrop);
     }
 
@@ -56,9 +57,9 @@ public sealed class MainWindow : Window
                     ActionItem("Create Keystore", CreateAsync, new KeyGesture(Key.N, KeyModifiers.Control)), ActionItem("Export Certificate", ExportAsync),
                     ActionItem("Convert Keystore", ConvertAsync)),
                 MenuItem("Keystore", ActionItem("Add Alias", AddAliasAsync), ActionItem("Delete Alias", DeleteAliasAsync), ActionItem("Change Password", ChangePasswordAsync)),
-                MenuItem("Android", ActionItem("Validate Signing Key", ValidateAsync), ActionItem("Copy SHA-1", () => CopyAsync(_viewModel.GetSigningInfo().Sha1, "SHA-1 fingerprint copied.")),
-                    ActionItem("Copy SHA-256", () => CopyAsync(_viewModel.GetSigningInfo().Sha256, "SHA-256 fingerprint copied.")),
-                    ActionItem("Copy Signing Summary", () => CopyAsync(_viewModel.GetSigningInfo().ToSummary(), "Android signing summary copied."))),
+                MenuItem("Android", ActionItem("Validate Signing Key", ValidateAsync), ActionItem("Copy SHA-1", () => CopyAsync(() => _viewModel.GetSigningInfo().Sha1, "SHA-1 fingerprint copied.")),
+                    ActionItem("Copy SHA-256", () => CopyAsync(() => _viewModel.GetSigningInfo().Sha256, "SHA-256 fingerprint copied.")),
+                    ActionItem("Copy Signing Summary", () => CopyAsync(() => _viewModel.GetSigningInfo().ToSummary(), "Android signing summary copied."))),
                 MenuItem("Tools", ActionItem("Detect Java / Android Tools", DetectToolsAsync))
             }
         };
@@ -365,16 +366,17 @@ public sealed class MainWindow : Window
         }
     }
 
-    private async Task CopyAsync(string text, string message)
+    private async Task CopyAsync(Func<string> text, string message)
     {
         try
         {
-            // When there is no top-level or clipboard, nothing is copied and the status line is
-            // left unchanged.
+            // The text is read inside the try, so a missing keystore or alias gives the error
+            // dialog. When there is no top-level or clipboard, nothing is copied and the status
+            // line is left unchanged.
             var clipboard = TopLevel.GetTopLevel(this)?.Clipboard;
             if (clipboard is not null)
             {
-                await clipboard.SetTextAsync(text);
+                await clipboard.SetTextAsync(text());
                 _status.Text = message;
             }
         }
