@@ -11,9 +11,10 @@ public sealed class BackupService : IBackupService
             throw new UserSafeException("Unable to create a backup because the keystore file does not exist.");
         }
 
-        // Backup name is the key store path plus ".backup-" and the local time to the second
-        // (yyyyMMdd-HHmmss). GetBackupsAsync finds backups only through this suffix.
-        var backupPath = $"{path}.backup-{DateTimeOffset.Now:yyyyMMdd-HHmmss}";
+        // Backup name is the key store path plus ".backup-" and the local time to the millisecond
+        // (yyyyMMdd-HHmmss-fff), so two backups within one second do not overwrite each other.
+        // GetBackupsAsync finds backups only through this suffix.
+        var backupPath = $"{path}.backup-{DateTimeOffset.Now:yyyyMMdd-HHmmss-fff}";
         await using var source = File.OpenRead(path);
         await using var destination = File.Create(backupPath);
         await source.CopyToAsync(destination, cancellationToken);
