@@ -25,8 +25,7 @@ public static class CreateAliasDialog
     /// </summary>
     public static async Task<KeystoreCreateRequest?> ShowCreateAsync(Window owner)
     {
-        var provider = owner.StorageProvider;
-        var location = await provider.SaveFilePickerAsync(new FilePickerSaveOptions
+        var location = await owner.StorageProvider.SaveFilePickerAsync(new FilePickerSaveOptions
         {
             Title = "Create keystore",
             SuggestedFileName = "release.jks"

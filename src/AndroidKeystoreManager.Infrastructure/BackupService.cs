@@ -19,8 +19,7 @@ public sealed class BackupService : IBackupService
         await using var destination = File.Create(backupPath);
         await source.CopyToAsync(destination, cancellationToken);
 
-        var info = new FileInfo(backupPath);
-        return new BackupInfo(path, backupPath, DateTimeOffset.Now, info.Length);
+        return new BackupInfo(path, backupPath, DateTimeOffset.Now, new FileInfo(backupPath).Length);
     }
 
     public Task<IReadOnlyList<BackupInfo>> GetBackupsAsync(string path, CancellationToken cancellationToken)
